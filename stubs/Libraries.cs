@@ -110,8 +110,8 @@ namespace ATSIICore.ColorLibrary
 
     public class DBColorDataSource
     {
-        public void Save(string library, PLColor color) =>
-            DataBaseConnectionSingleton.Execute("INSERT OR IGNORE INTO Colors VALUES (?1, ?2, ?3, ?4, ?5)", library, color.Name, color.L, color.A, color.B);
+        public void Save(string library, PLColor color, bool replace) => DataBaseConnectionSingleton.Execute(
+            $"INSERT OR {(replace ? "REPLACE" : "IGNORE")} INTO Colors VALUES (?1, ?2, ?3, ?4, ?5)", library, color.Name, color.L, color.A, color.B);
     }
 }
 
@@ -141,8 +141,8 @@ namespace ATSIICore.Targets
 
     public class DBTemplateTargetDataSource
     {
-        public void Save(string library, string name, double dotGain) =>
-            DataBaseConnectionSingleton.Execute("INSERT OR IGNORE INTO Targets VALUES (?1, ?2, ?3)", library, name, dotGain);
+        public void Save(string library, string name, double dotGain, bool replace) => DataBaseConnectionSingleton.Execute(
+            $"INSERT OR {(replace ? "REPLACE" : "IGNORE")} INTO Targets VALUES (?1, ?2, ?3)", library, name, dotGain);
     }
 }
 
@@ -193,8 +193,8 @@ namespace PantoneLIVE.Utility
             foreach (var palette in palettes.Concat(altPalettes).Where(palette => subscriptions.Contains(palette.Name)))
                 foreach (var color in palette.Colors)
                 {
-                    colors.Save(palette.Name, color);
-                    targets.Save(palette.Name, color.Name, targetGenerator.Generate());
+                    colors.Save(palette.Name, color, reload || rebuild);
+                    targets.Save(palette.Name, color.Name, targetGenerator.Generate(), rebuild);
                 }
         }
     }

@@ -52,11 +52,6 @@ public class UpdaterTests
         Palette("ann", "Coated", 60, "INACTIVE");
         Run();
         Assert.Equal("Coated Red 48 70 40|Fashion Red 30 70 40|Coated Red 21|Fashion Red 21|", Rows());
-
-        Enter("Coated", "1");
-        Palette("builtin", "Coated", 48);
-        Run(user: "nobody");
-        Assert.Equal("Coated Red 48 70 40|Coated Red 14|", Rows());
     }
 
     [Fact]
@@ -81,5 +76,21 @@ public class UpdaterTests
         Palette("builtin", "Coated", 48);
         Run();
         Assert.Equal("", Rows());
+    }
+
+    [Fact]
+    public void ReloadReplacesColoursAndRebuildTheirTargetsToo()
+    {
+        Enter("Coated", "1");
+        Palette("builtin", "Coated", 48);
+        Run();
+        File.WriteAllText("ATS2.ini", File.ReadAllText("ATS2.ini").Replace("=1\n", "=2\n"));
+        Palette("builtin", "Coated", 50);
+        Run();
+        Assert.Equal("Coated Red 48 70 40|Coated Red 14|", Rows());
+        Run("Reload");
+        Assert.Equal("Coated Red 50 70 40|Coated Red 14|", Rows());
+        Run("rebuild");
+        Assert.Equal("Coated Red 50 70 40|Coated Red 28|", Rows());
     }
 }

@@ -47,6 +47,8 @@ namespace PantoneLIVEUpdater
                     return;
                 }
 
+                try
+                {
                 ATSIIAppsHelper.SetApplicationType(new ApplicationTypeModel().ApplicationType);
                 bool isKomori = new AUIUtility(new KomoriApplicationLevel(),new ApplicationTypeModel().ApplicationType).IsKomoriApplication();
                 var configurationSettings = ConfigurationSettingsFactory.GetConfigurationSettings(new ApplicationTypeModel().ApplicationType);
@@ -113,6 +115,11 @@ namespace PantoneLIVEUpdater
                                fhip,
                                reloadPalettes,
                                rebuildPalettes);
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
             }
         }
     }

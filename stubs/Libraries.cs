@@ -95,8 +95,7 @@ namespace ATSIICore.Util
 
     public static class ATSIIAppsHelper
     {
-        static string applicationType;
-        public static void SetApplicationType(string type) => applicationType = type;
+        public static void SetApplicationType(string type) { }
         public static string InitDatabase(INIFileFactory factory, string type) => "Data Source=" + factory.GetValue("Database", "File");
     }
 }

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
-// Each test runs the built program in a new working folder, as a user would.
 public class UpdaterTests
 {
     static readonly Assembly Program = typeof(PantoneLIVE.PLPalette).Assembly;
@@ -23,9 +22,9 @@ public class UpdaterTests
             $$"""{"Name":"{{name}}","Status":"{{status}}","Colors":[{"Name":"Red","L":{{l}},"A":70,"B":40}]}""");
     }
 
-    static void Run(string argument = "", string user = "ann")
+    static void Run(string argument = "")
     {
-        var start = new ProcessStartInfo("dotnet", $"{Program.Location} {argument}") { Environment = { ["PL_USERNAME"] = user } };
+        var start = new ProcessStartInfo("dotnet", $"{Program.Location} {argument}") { Environment = { ["PL_USERNAME"] = "ann" } };
         using var process = Process.Start(start);
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
@@ -58,13 +57,13 @@ public class UpdaterTests
     public void WritesNothingWhileAnotherCopyRunsOrWhenNothingCanSync()
     {
         Enter("Coated", "1");
-        Palette("builtin", "Coated", 48);
-        using (new Mutex(true, @"Global\" + Program.GetCustomAttribute<GuidAttribute>().Value))
+        using (var other = new Mutex(false, @"Global\" + Program.GetCustomAttribute<GuidAttribute>().Value))
+        {
             Run();
-        Assert.False(File.Exists("colors.db"));
-
-        Enter("Coated", "1");
-        Run();
+            Assert.True(other.WaitOne(0));
+            Palette("builtin", "Coated", 48);
+            Run();
+        }
         Assert.False(File.Exists("colors.db"));
 
         Enter("Coated", "1", "missing/colors.db");

@@ -98,8 +98,8 @@ namespace PantoneLIVEUpdater
 
                 // Each account keeps only its active palettes, with duplicates removed, and the
                 // two lists are passed to the updater separately.
-                List<PantoneLIVE.IPLPalette> igpn = m_worker.GetPalettes().Where(m => m.Status == ObjectStatuses.ACTIVE).Distinct().ToList();
-                List<PantoneLIVE.IPLPalette> fhip = m_altWorker.GetPalettes().Where(m => m.Status == ObjectStatuses.ACTIVE).Distinct().ToList();
+                List<PantoneLIVE.IPLPalette> palettes = m_worker.GetPalettes().Where(m => m.Status == ObjectStatuses.ACTIVE).Distinct().ToList();
+                List<PantoneLIVE.IPLPalette> altPalettes = m_altWorker.GetPalettes().Where(m => m.Status == ObjectStatuses.ACTIVE).Distinct().ToList();
 
                 PressToolOptionsFromIniFile m_options = new PressToolOptionsFromIniFile(factory);
 
@@ -111,8 +111,8 @@ namespace PantoneLIVEUpdater
                                twodColorDataSource,
                                templateTargetDataSource,
                                activeSubscriptions,
-                               igpn,
-                               fhip,
+                               palettes,
+                               altPalettes,
                                reloadPalettes,
                                rebuildPalettes);
                 }

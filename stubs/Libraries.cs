@@ -1,5 +1,5 @@
 // Stand-ins for the libraries the updater builds on, which cannot be had: settings from ATS2.ini, colours and targets
-// in SQLite, and the palette service as its cache folder (cache/<account>/*.json).
+// in SQLite, and the palette service as its cache folder.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;

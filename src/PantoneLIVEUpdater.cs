@@ -26,12 +26,12 @@ namespace PantoneLIVEUpdater
     class PantoneLIVEUpdater
     {
         [STAThread]
-        static void Main(string[] attr)
+        static void Main(string[] args)
         {
             // Only the first argument is read, case-insensitively; "reload" and "rebuild" are
             // mutually exclusive because one argument cannot equal both.
-            bool reloadPalettes = (attr.Length > 0) && attr[0].ToLower().Equals("reload");
-            bool rebuildPalettes = (attr.Length > 0) && attr[0].ToLower().Equals("rebuild");
+            bool reloadPalettes = (args.Length > 0) && args[0].ToLower().Equals("reload");
+            bool rebuildPalettes = (args.Length > 0) && args[0].ToLower().Equals("rebuild");
             Log4NetLogImplementation.ConfigureWithDefaults(true);
             Log4NetLogImplementation logger = new Log4NetLogImplementation();
             // The mutex name comes from the assembly GUID, so every copy of this same build shares

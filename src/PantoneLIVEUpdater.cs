@@ -68,9 +68,9 @@ namespace PantoneLIVEUpdater
 
                 // Both sign-ins always run, because the built-in one is not short-circuited; the
                 // sync goes on if either succeeds.
-                bool buildInLogin = m_model.ConnectWithBuiltInCredentials();
+                bool builtInLogin = m_model.ConnectWithBuiltInCredentials();
                 bool login = m_model.ConnectWithCredentials();
-                if (!buildInLogin && !login)
+                if (!builtInLogin && !login)
                 {
                     return;
                 }
